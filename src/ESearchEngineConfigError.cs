@@ -1,4 +1,3 @@
-using ConfigManager;
 using System;
 
 namespace Quaretix.InShop.DataExchange.SearchEngines

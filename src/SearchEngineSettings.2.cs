@@ -9,13 +9,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
     using Quaretix.InShop.Misc.Logging;
     using System.Xml;
     using System.Xml.XPath;
-    using ConnectorDB;
-    using Quaretix.InShop.DataPreparing;
     using Quaretix.InShop.Misc.Configuration;
     using Quaretix.InShop.Misc.General;
     using Quaretix.InShop.Modules;
     using System.Linq;
-    using Quaretix.InShop.DataPreparing.DataFilter;
     using static Quaretix.InShop.Misc.General.StaticFunctions;
     using System.Windows.Forms;
 
