@@ -3,6 +3,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Security;
     using System.Text;
     using System.Web;
     using Quaretix.InShop.BusinessLayer;
@@ -426,17 +427,17 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             public string ToXml()
             {
                 StringBuilder sb = new StringBuilder();
-                // Values are added as raw text without XML escaping. A message containing "<" or
-                // "&" makes output that FromXml cannot load.
+                // Text values are escaped, so a message containing "<" or "&" still loads in
+                // FromXml.
                 sb.AppendLine("<FeedsExportResult>");
                 sb.AppendLine("  <Result>" + Result.ToString() + "</Result>");
-                sb.AppendLine("  <Message>" + Message + "</Message>");
-                sb.AppendLine("  <ExportReason>" + ExportReason + "</ExportReason>");
+                sb.AppendLine("  <Message>" + SecurityElement.Escape(Message) + "</Message>");
+                sb.AppendLine("  <ExportReason>" + SecurityElement.Escape(ExportReason) + "</ExportReason>");
                 // Domains are joined with ";", matching the Split in FromXml. A domain name
                 // containing ";" would be split in two when read back.
-                sb.AppendLine("  <Domains>" + string.Join(";", Domains) + "</Domains>");
+                sb.AppendLine("  <Domains>" + SecurityElement.Escape(string.Join(";", Domains)) + "</Domains>");
                 sb.AppendLine("  <IsFull>" + IsFull.ToString() + "</IsFull>");
-                sb.AppendLine("  <FullExportReason>" + FullExportReason + "</FullExportReason>");
+                sb.AppendLine("  <FullExportReason>" + SecurityElement.Escape(FullExportReason) + "</FullExportReason>");
                 foreach (FeedExportResult item in this)
                 {
                     item.ToXml(sb);
@@ -597,12 +598,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             internal void ToXml(StringBuilder sb)
             {
                 string indent = "  ";
-                // ItemName and FileName go into attributes without escaping, so a quote in either
-                // breaks the element.
-                sb.AppendLine(indent + "<FeedResult ItemName=\"" + ItemName + "\" FileName=\"" + FileName + "\">");
+                sb.AppendLine(indent + "<FeedResult ItemName=\"" + SecurityElement.Escape(ItemName) + "\" FileName=\"" + SecurityElement.Escape(FileName) + "\">");
                 string indent2 = indent + indent;
                 sb.AppendLine(indent2 + "<Result>" + Result.ToString() + "</Result>");
-                sb.AppendLine(indent2 + "<Message>" + Message + "</Message>");
+                sb.AppendLine(indent2 + "<Message>" + SecurityElement.Escape(Message) + "</Message>");
                 sb.AppendLine(indent2 + "<FullDuration>" + FullDuration.ToString() + "</FullDuration>");
                 foreach (DomainFeedExportResult drep in DomainReports)
                 {
@@ -692,12 +691,12 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 // This writes one DomainResult element per domain-language-currency combination.
                 // Result, Message, Phases and RemovedCount come from another part of this partial
                 // class.
-                sb.AppendLine(indent + "<DomainResult Domain=\"" + DomainName + "\" Lang=\"" + Lang + "\" Currency=\"" + Currency + "\">");
+                sb.AppendLine(indent + "<DomainResult Domain=\"" + SecurityElement.Escape(DomainName) + "\" Lang=\"" + SecurityElement.Escape(Lang) + "\" Currency=\"" + SecurityElement.Escape(Currency) + "\">");
                 string indent1 = indent + "  ";
                 sb.AppendLine(indent1 + "<Result>" + Result.ToString() + "</Result>");
-                sb.AppendLine(indent1 + "<Message>" + Message + "</Message>");
+                sb.AppendLine(indent1 + "<Message>" + SecurityElement.Escape(Message) + "</Message>");
                 sb.AppendLine(indent1 + "<IsDiff>" + IsDiff + "</IsDiff>");
-                sb.AppendLine(indent1 + "<NoDiffReason>" + NoDiffReason + "</NoDiffReason>");
+                sb.AppendLine(indent1 + "<NoDiffReason>" + SecurityElement.Escape(NoDiffReason) + "</NoDiffReason>");
                 sb.AppendLine(indent1 + "<IsSkippedBigChange>" + IsSkippedBigChange + "</IsSkippedBigChange>");
                 sb.AppendLine(indent1 + "<IsReused>" + IsReused + "</IsReused>");
                 sb.AppendLine(indent1 + "<Phases>" + string.Join<SearchEngineSettings.FeedExportPhaseEnum>(",", Phases) + "</Phases>");

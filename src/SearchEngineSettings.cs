@@ -121,11 +121,11 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     string lastStatusFile = Path.Combine(OutputDir, "_lastStatus" + Filter + ".xml");
                     bool canContinue = false;
                     // If a current-status file still exists, the previous run never reached its
-                    // finally block. That file becomes the source to resume from, and later it is
-                    // the file that gets rotated.
-                    if (File.Exists(currentStatusFile)) lastStatusFile = currentStatusFile;
+                    // finally block. That file becomes the source to resume from; the last-status
+                    // file stays the one that gets rotated.
+                    string resumeStatusFile = File.Exists(currentStatusFile) ? currentStatusFile : lastStatusFile;
 
-                    var lastStatus = new SearchEnginesExportStatus(lastStatusFile, true);
+                    var lastStatus = new SearchEnginesExportStatus(resumeStatusFile, true);
                     var allStatus = new SearchEnginesExportStatus(currentStatusFile, false);
                     // An earlier run is resumed only if it loaded, did not finish, and started
                     // after the latest catalogue or config change. Otherwise its partial output
@@ -235,10 +235,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                             if (File.Exists(lastBackup)) File.Delete(lastBackup);
                             File.Move(lastStatusFile, lastBackup);
                         }
-                        
-                        // When the source was the current-status file itself, lastStatusFile
-                        // equals currentStatusFile. The file has then just been moved to "~", and
-                        // this move needs the newly saved file to be found at that same path.
+
                         File.Move(currentStatusFile, lastStatusFile);
                     }
                 }
@@ -299,6 +296,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             {
                 if (!ReadConfig(core, BuiltConfigFile, false, fileLog)) return false;
             }
+            _configLoaded = true;
             return true;
         }
 
@@ -343,9 +341,8 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 
         internal static void RenameFileToBackup(string target)
         {
-            // The "hh" format is a 12-hour clock, so two saves 12 hours apart on the same day
-            // share a suffix. The older one is then moved to the "~" backup.
-            var timestamp = DateTime.Now.ToString("yyyyMMdd-hhmmss");
+            // A 24-hour clock, so the suffix tells the time of the save.
+            var timestamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
             RenameFileToBackup(target, timestamp);
         }
 
@@ -441,9 +438,9 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 
                     string lastStatusFile = Path.Combine(OutputDir, "_lastStatus" + Filter + ".xml");
                     bool canContinue = false;
-                    if (File.Exists(currentStatusFile)) lastStatusFile = currentStatusFile;
+                    string resumeStatusFile = File.Exists(currentStatusFile) ? currentStatusFile : lastStatusFile;
 
-                    var lastStatus = new SearchEnginesExportStatus(lastStatusFile, true);
+                    var lastStatus = new SearchEnginesExportStatus(resumeStatusFile, true);
                     var allStatus = new SearchEnginesExportStatus(currentStatusFile, false);
                     if (!Force && lastStatus.IsLoaded && !lastStatus.IsFinished && lastStatus.DateStarted > lastChangeDate)
                     {

@@ -270,9 +270,8 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             node.SetAttributeValue("SkipOnLanguageMissing", SkipOnLanguageMissing);
             // The attribute name uses the "Currency" spelling even though the property does not.
             node.SetAttributeValue("SkipOnCurrencyMissing", SkipOnCurencyMissing);
-            // Written only when true, which is also the field default, so a false value leaves the
-            // attribute out.
-            if (SkipOnLevelMissing)
+            // Written only when false, since the field defaults to true.
+            if (!SkipOnLevelMissing)
                 node.SetAttributeValue("SkipOnLevelMissing", SkipOnLevelMissing);
             if (!string.IsNullOrEmpty(PreferredCurrencies))
                 node.SetAttributeValue("PreferredCurrencies", PreferredCurrencies);
