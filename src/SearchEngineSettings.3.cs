@@ -362,23 +362,34 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             doc.Load(file);
             List<XmlNode> records = doc.SelectNodes(item.ResultRecordXPath).Cast<XmlNode>().ToList();
             int kept = records.Count;
-            long over = 0;
-            do
+            while (item.LimitMaxItemsCount > 0 && kept > item.LimitMaxItemsCount)
+                removeRecord(records[--kept]);
+            doc.Save(file);
+            if (item.LimitMaxSize > 0)
             {
-                // Records are left out by their estimated size; the saved file is then measured
-                // again.
-                while (kept > 0 && (over > 0 || (item.LimitMaxItemsCount > 0 && kept > item.LimitMaxItemsCount)))
+                long length = new FileInfo(file).Length;
+                // Saved bytes per byte of the records' own XML. It includes the rest of the file, so
+                // a record's share is not underestimated and no more records are left out than needed.
+                double ratio = (double)length / Math.Max(1, records.Take(kept).Sum(record => Encoding.UTF8.GetByteCount(record.OuterXml)));
+                while (length > item.LimitMaxSize && kept > 0)
                 {
-                    XmlNode record = records[--kept];
-                    over -= Encoding.UTF8.GetByteCount(record.OuterXml);
-                    record.ParentNode.RemoveChild(record);
+                    double over = length - item.LimitMaxSize;
+                    do
+                    {
+                        over -= ratio * Encoding.UTF8.GetByteCount(removeRecord(records[--kept]).OuterXml);
+                    }
+                    while (over > 0 && kept > 0);
+                    doc.Save(file);
+                    length = new FileInfo(file).Length;
                 }
-                doc.Save(file);
-                if (item.LimitMaxSize > 0) over = new FileInfo(file).Length - item.LimitMaxSize;
             }
-            while (over > 0 && kept > 0);
             domainResult.RemovedCount = records.Count - kept;
             domainResult.ExportedCount = kept;
+        }
+
+        private static XmlNode removeRecord(XmlNode record)
+        {
+            return record.ParentNode.RemoveChild(record);
         }
 
         public partial class DomainFeedExportResult
