@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-
 using Quaretix.InShop.Misc.General;
 using Quaretix.InShop.BusinessLayer;
 using System.Xml;
