@@ -372,15 +372,15 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 
             EnumFinishState result = EnumFinishState.UNDEFINED;
 
-            // lastChangeDate stays at the current time and is never set from the change check. In
-            // practice only a config time can raise it, so resuming depends on the interrupted run
-            // having started after now.
+            // lastChangeDate is the last catalogue change, taken from the change check; a newer
+            // config time raises it. An interrupted run that started after it can be resumed.
             DateTime lastChangeDate = DateTime.Now;
             string changeReason = string.Empty;
             // Unlike the synchronous version, the change check also returns a reason. That reason
             // is logged and reported as the export reason.
             ResultWithDate lastChange = await IsChangeXmlDataAsync(core, onlySmallChange);
             changeReason = lastChange.Message;
+            lastChangeDate = lastChange.Date;
             bool canExport = Force || lastChange.Result;
             // needFullExport is always null when it is first tested, so the full-export check is
             // always computed.

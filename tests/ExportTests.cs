@@ -51,8 +51,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines.Tests
             }
         }
 
-        [Fact]
-        public void ExportXml_ResumesUnfinishedRun()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ExportXml_ResumesUnfinishedRun(bool async)
         {
             using (var shop = new TestShop())
             {
@@ -62,7 +64,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines.Tests
                 dying.StartNew("google").SetFinished();
                 dying.StartNew("heureka");
 
-                Assert.Equal(EnumFinishState.SUCCESS, shop.Settings().ExportXml(shop.Core));
+                Assert.Equal(EnumFinishState.SUCCESS, async ? export(shop).Result : shop.Settings().ExportXml(shop.Core));
 
                 Assert.False(File.Exists(Path.Combine(shop.OutputDir, "google.xml")));
                 Assert.Equal(new[] { "P1" }, shop.Codes("heureka.xml"));
