@@ -320,8 +320,6 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             else
                 appPath = Path.GetFullPath(".");
 
-            // Outside a web request getConfigManager returns null, so the ReadValue calls below
-            // would throw.
             ConfigManager cfg = getConfigManager(appPath);
             Quaretix.InShop.Misc.Cache.CacheManager csm = new Quaretix.InShop.Misc.Cache.CacheManager
                 (cfg.ReadValue("Shop.Cache", "DiskImplementationName"),
@@ -351,9 +349,9 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         /// <returns></returns>
         private ConfigManager getConfigManager(string physicalAppPath)
         {
-            // Only a web request gets a manager. It is cached in application state under
-            // "objectConfigManager" and loaded from bin\config\config.xml the first time it is
-            // needed. Otherwise null is returned.
+            // The manager is loaded from bin\config\config.xml under the application path. In a
+            // web request it is cached in application state under "objectConfigManager" the first
+            // time it is needed; outside one a new manager is loaded on each call.
             ConfigManager cfg = null;
             if (HttpContext.Current != null)
             {
@@ -375,6 +373,11 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     // here can each add an entry under the same name.
                     HttpContext.Current.Application.Add("objectConfigManager", cfg);
                 }
+            }
+            else
+            {
+                cfg = new ConfigManager();
+                cfg.LoadConfig(Path.Combine(physicalAppPath, @"bin\config\config.xml"));
             }
             return cfg;
         }
