@@ -55,14 +55,14 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         XmlNode nd = doc.SelectSingleNode("/items/@inherit");
                         if (nd != null)
                         {
-                            string iherit = nd.Value;
-                            if (!string.IsNullOrEmpty(iherit))
+                            string inherit = nd.Value;
+                            if (!string.IsNullOrEmpty(inherit))
                             {
                                 // Any non-empty value other than "0" or "false" (in any case)
                                 // turns inheritance on.
                                 Inherit = true;
-                                if (iherit == "0") Inherit = false;
-                                else if (iherit.ToLower() == "false") Inherit = false;
+                                if (inherit == "0") Inherit = false;
+                                else if (inherit.ToLower() == "false") Inherit = false;
                                 // With inheritance turned off, everything loaded before this file
                                 // is dropped, so only the user file's items are kept. This only
                                 // works if the base config was read into inItems before the user
@@ -74,11 +74,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     node = doc.SelectSingleNode("/items/@test");
                     if (node != null)
                     {
-                        string sv = node.InnerText;
-                        bool _v = (sv == "1" || sv.ToLower() == "true");
+                        string testValue = node.InnerText;
                         // The test flag can only be switched on here, never back off, so a base
                         // file that sets it cannot be undone by the user file.
-                        if (_v) _isTest = true;
+                        if (testValue == "1" || testValue.ToLower() == "true") _isTest = true;
                     }
 
                     foreach (XmlNode n in doc.DocumentElement.ChildNodes)
@@ -89,10 +88,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         item.DefTransformTemplate = n.GetAttributeValue("TransformTemplate");
 
                         //first look into user configuration file . then into exchanger config file.
-                        string tExportTemp = Path.Combine(_userConfigDir, item.DefExportTemplate); //custom folder = User setting is inherited = User configs exitst
-                        string exExportTemp = Path.Combine(ConfigDir, item.DefExportTemplate); //Commmon directory where are Common base config files
-                        string tTemp = Path.Combine(_userConfigDir, item.DefTransformTemplate);
-                        string exTemp = Path.Combine(ConfigDir, item.DefTransformTemplate);
+                        string userExportTemplate = Path.Combine(_userConfigDir, item.DefExportTemplate); //custom folder = User setting is inherited = User configs exitst
+                        string commonExportTemplate = Path.Combine(ConfigDir, item.DefExportTemplate); //Commmon directory where are Common base config files
+                        string userTransformTemplate = Path.Combine(_userConfigDir, item.DefTransformTemplate);
+                        string commonTransformTemplate = Path.Combine(ConfigDir, item.DefTransformTemplate);
 
                         // For user configs each template is looked up first in the user folder and
                         // then in the common folder. The Custom flags are set only when the user
@@ -100,21 +99,21 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         // marked BuiltIn.
                         if (IsUser)
                         {
-                            string tmp = tExportTemp;
-                            if (!File.Exists(tmp)) tmp = exExportTemp;
+                            string template = userExportTemplate;
+                            if (!File.Exists(template)) template = commonExportTemplate;
                             else item.IsCustomExportTemplate = true;
-                            item.ExportTemplate = tmp;
-                            tmp = tTemp;
-                            if (!File.Exists(tmp)) tmp = exTemp;
+                            item.ExportTemplate = template;
+                            template = userTransformTemplate;
+                            if (!File.Exists(template)) template = commonTransformTemplate;
                             else item.IsCustomTransformTemplate = true;
-                            item.TransformTemplate = tmp;
+                            item.TransformTemplate = template;
                         }
                         else
                         {
 
                             item.BuiltIn = true;
-                            item.ExportTemplate = exExportTemp;
-                            item.TransformTemplate = exTemp;
+                            item.ExportTemplate = commonExportTemplate;
+                            item.TransformTemplate = commonTransformTemplate;
                         }
 
                         // Template write times raise both the shared config time and the item's
@@ -122,36 +121,36 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         // even when the XML files have not changed.
                         if (File.Exists(item.TransformTemplate))
                         {
-                            DateTime txsltTime = File.GetLastWriteTime(item.TransformTemplate);
-                            if (txsltTime > _configTime)
+                            DateTime transformTemplateTime = File.GetLastWriteTime(item.TransformTemplate);
+                            if (transformTemplateTime > _configTime)
                             {
-                                _configTime = txsltTime;
+                                _configTime = transformTemplateTime;
                                 _configPartLastChanged = "xsltemplate file " + trimPath(item.TransformTemplate);
                             }
-                            if (txsltTime > item.LastTemplateChange)
-                                item.LastTemplateChange = txsltTime;
+                            if (transformTemplateTime > item.LastTemplateChange)
+                                item.LastTemplateChange = transformTemplateTime;
                         }
                         if (File.Exists(item.ExportTemplate))
                         {
-                            DateTime txsltTime = File.GetLastWriteTime(item.ExportTemplate);
-                            if (txsltTime > item.LastExportTemplateChange)
-                                item.LastExportTemplateChange = txsltTime;
-                            if (txsltTime > _configTime)
+                            DateTime exportTemplateTime = File.GetLastWriteTime(item.ExportTemplate);
+                            if (exportTemplateTime > item.LastExportTemplateChange)
+                                item.LastExportTemplateChange = exportTemplateTime;
+                            if (exportTemplateTime > _configTime)
                             {
-                                _configTime = txsltTime;
+                                _configTime = exportTemplateTime;
                                 _configPartLastChanged = "exportTemplate file " + trimPath(item.ExportTemplate);
                             }
                         }
-                        string otp = n.GetAttributeValue("OutputFile");
-                        item.DefOutputFile = otp;
+                        string outputFile = n.GetAttributeValue("OutputFile");
+                        item.DefOutputFile = outputFile;
                         // Relative paths beginning with ".." get one more level up when output
                         // goes to a subdirectory, so they still end up in the same place as
                         // without one. The result is made absolute against the output directory.
-                        if (_isSubdirUsed && otp.StartsWith(".."))
+                        if (_isSubdirUsed && outputFile.StartsWith(".."))
                         {
-                            otp = @"..\" + otp;
+                            outputFile = @"..\" + outputFile;
                         }
-                        item.OutputFile = Path.GetFullPath(Path.Combine(_outputdir, otp));
+                        item.OutputFile = Path.GetFullPath(Path.Combine(_outputdir, outputFile));
                         item.LangCode = n.GetAttributeValue("LangCode");
                         item.Type = n.GetAttributeValue("ObjectType", item.Type);
                         item.CurrencyCode = n.GetAttributeValue("CurrencyCode", string.Empty);
@@ -236,14 +235,13 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         item.FeedMode = n.GetAttributeValue("FeedMode", typeof(bool), item.FeedMode);
 
                         item.SqlViewName = n.GetAttributeValue("SqlViewName", typeof(string), item.SqlViewName);
-                        // The cast suggests LimitMaxItemsCount has a type other than int; the
-                        // value read back is stored in it unchanged.
+                        // LimitMaxItemsCount is a long; the attribute is read as an int.
                         item.LimitMaxItemsCount = n.GetAttributeValue("LimitMaxItemsCount", typeof(int), (int)item.LimitMaxItemsCount);
                         string limitMaxSize = n.GetAttributeValue("LimitMaxSize");
                         if (!string.IsNullOrEmpty(limitMaxSize))
                             item.LimitMaxSize = strToFileSize(limitMaxSize);
                         item.ResultRecordXPath = n.GetAttributeValue("ResultRecordXPath", "//*");
-                        //Skontroluj data a vpusti pouze korektni zaznamy
+                        //Check the data and let in only valid items
                         if (item.CheckItem() && !ItemExists(item))
                             inItems.Add(item);
                     }
