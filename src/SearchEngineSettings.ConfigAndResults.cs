@@ -319,24 +319,24 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 appPath = Path.GetFullPath(".");
 
             ConfigManager cfg = getConfigManager(appPath);
-            Quaretix.InShop.Misc.Cache.CacheManager csm = new Quaretix.InShop.Misc.Cache.CacheManager
+            Quaretix.InShop.Misc.Cache.CacheManager cacheManager = new Quaretix.InShop.Misc.Cache.CacheManager
                 (cfg.ReadValue("Shop.Cache", "DiskImplementationName"),
                 cfg.ReadValue("Shop.Cache", "MemoryImplementationName"),
                 Path.Combine(appPath, cfg.ReadValue("Shop.Cache", "CacheDirectory")));
 
             // Convert.ToInt32 gives 0 for a null setting and throws on text that is not a number.
-            csm.MaxCacheMemoryCapacity = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "MemoryCacheCapacity"));
-            csm.MaxCacheDiskCapacity = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "DiskCacheCapacity"));
-            csm.RemoveUnsavedCollection = false;
-            csm.RandomCollectionCaching = false;
-            csm.CollectionSaveUsedQuery = false;
-            csm.RemoveFactorMemory = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "MemoryCacheRemoveFactor"));
-            csm.RemoveFactorDisk = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "DiskCacheRemoveFactor"));
-            csm.UsageWeight = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "CacheUsageWeight"));
-            csm.PriorityWeight = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "CachePriorityWeight"));
-            csm.UseMemoryTableTypes = (cfg.ReadValue("Shop.Cache", "UseMemoryTableTypes") == "1" ? true : false);
-            csm.UseDiskTableTypes = (cfg.ReadValue("Shop.Cache", "UseDiskTableTypes") == "1" ? true : false);
-            return csm;
+            cacheManager.MaxCacheMemoryCapacity = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "MemoryCacheCapacity"));
+            cacheManager.MaxCacheDiskCapacity = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "DiskCacheCapacity"));
+            cacheManager.RemoveUnsavedCollection = false;
+            cacheManager.RandomCollectionCaching = false;
+            cacheManager.CollectionSaveUsedQuery = false;
+            cacheManager.RemoveFactorMemory = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "MemoryCacheRemoveFactor"));
+            cacheManager.RemoveFactorDisk = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "DiskCacheRemoveFactor"));
+            cacheManager.UsageWeight = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "CacheUsageWeight"));
+            cacheManager.PriorityWeight = Convert.ToInt32(cfg.ReadValue("Shop.Cache", "CachePriorityWeight"));
+            cacheManager.UseMemoryTableTypes = cfg.ReadValue("Shop.Cache", "UseMemoryTableTypes") == "1";
+            cacheManager.UseDiskTableTypes = cfg.ReadValue("Shop.Cache", "UseDiskTableTypes") == "1";
+            return cacheManager;
         }
 
         /// <summary>
@@ -462,13 +462,12 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 FullExportReason = node.GetNodeValue("FullExportReason");
 
 
-                string s = node.GetNodeValue("Domains");
+                string domains = node.GetNodeValue("Domains");
                 // An empty Domains element reads back as an empty list, not as a list holding one
                 // empty string.
-                if (!string.IsNullOrEmpty(s))
+                if (!string.IsNullOrEmpty(domains))
                 {
-                    string[] sr = s.Split(';');
-                    Domains = new List<string>(sr);
+                    Domains = new List<string>(domains.Split(';'));
                 }
                 else
                     Domains = new List<string>();
@@ -537,8 +536,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     FeedExportResult fer = Find(result => result.ItemName == itemName);
                     if (fer != null)
                     {
-                        List<string> sr = fer.ToBriefMessage();
-                        messageLines.AddRange(sr);
+                        messageLines.AddRange(fer.ToBriefMessage());
                     }
                 }
                 return messageLines;
@@ -652,14 +650,13 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     msg += " (" + StaticFunctions.FormatDuration(FullDuration) + ")";
                     messageLines.Add(msg);
                 }
-                foreach (DomainFeedExportResult fer in DomainReports)
+                foreach (DomainFeedExportResult domainReport in DomainReports)
                 {
                     // Skipped domains add no detail lines. A domain skipped only for a big change
                     // with a different Result still shows.
-                    if (fer.Result != EnumFinishState.SKIPPED)
+                    if (domainReport.Result != EnumFinishState.SKIPPED)
                     {
-                        List<string> sr = fer.ToBriefMessage();
-                        messageLines.AddRange(sr);
+                        messageLines.AddRange(domainReport.ToBriefMessage());
                     }
                 }
                 return messageLines;
