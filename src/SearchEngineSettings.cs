@@ -592,9 +592,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 else
                 {
                     TimeSpan elapsed = DateTime.Now - lastFullExport;
-                    // The "&" is not short-circuiting, but both operands are plain booleans, so
-                    // the result is the same as with "&&".
-                    if (!smallChangeOnly & checkElapsedTime)
+                    if (!smallChangeOnly && checkElapsedTime)
                     {
                         if (elapsed.TotalHours > 48)
                         {
@@ -736,11 +734,11 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             string cmd = "Select max( datChangedOn) from ISObject where intIDISObjectType=12";
 
 
-            object rslt = core.DBEngineMod.ExecuteScalar(CommandType.Text, cmd);
+            object value = core.DBEngineMod.ExecuteScalar(CommandType.Text, cmd);
 
-            if (rslt != null && rslt != DBNull.Value)
+            if (value != null && value != DBNull.Value)
             {
-                result = StaticFunctions.ConvertToDateTime(rslt, result);
+                result = StaticFunctions.ConvertToDateTime(value, result);
             }
 
             return result;
@@ -772,8 +770,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 {
                     if (!await reader.IsDBNullAsync(0))
                     {
-                        DateTime dt = await reader.GetFieldValueAsync<DateTime>(0);
-                        result.LastModified = dt;
+                        result.LastModified = await reader.GetFieldValueAsync<DateTime>(0);
                     }
                     if (!await reader.IsDBNullAsync(1))
                     {
@@ -800,11 +797,11 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 
             string cmd = "Select max( datChangedOn) from ISObject where intIDISObjectType in (" + typeIDs + ")";
 
-            object rslt = core.DBEngineMod.ExecuteScalar(CommandType.Text, cmd);
+            object value = core.DBEngineMod.ExecuteScalar(CommandType.Text, cmd);
 
-            if (rslt != null && rslt != DBNull.Value)
+            if (value != null && value != DBNull.Value)
             {
-                result = StaticFunctions.ConvertToDateTime(rslt, result);
+                result = StaticFunctions.ConvertToDateTime(value, result);
             }
 
             return result;
@@ -814,9 +811,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         {
             DateTime result = DateTime.MinValue;
             var seoGroup = core.GetGlobalSettSection("SEOSETTINGS");
-            // The as-cast assumes the section is an ISObjectBase. If it is anything else, this
-            // throws a null reference.
-            if (seoGroup != null) result = (seoGroup as ISObjectBase).LastModification;
+            if (seoGroup != null) result = seoGroup.LastModification;
 
             //friendly urls:
             var propertyGroup = new ISObjectType(core, "TAGGROUPS");
