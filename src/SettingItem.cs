@@ -236,8 +236,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         /// </summary>
         internal SettingItem Clone()
         {
-            var cloned = this.MemberwiseClone() as SettingItem;
-            return cloned;
+            return this.MemberwiseClone() as SettingItem;
         }
 
         public bool IsCustomExportTemplate { get; internal set; }
