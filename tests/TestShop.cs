@@ -52,12 +52,12 @@ namespace Quaretix.InShop.DataExchange.SearchEngines.Tests
         }
 
         /// <summary>
-        /// Adds a product (type 13), changed a minute ago unless given.
+        /// Adds a product, changed a minute ago unless given.
         /// </summary>
         public void AddProduct(string code, decimal? price, bool hidden = false, DateTime? changed = null)
         {
-            Sql("Insert into ISObject (intIDISObjectType, txtExternalID, txtName, decPrice, intAmountInStore, bitHidden, datChangedOn) values (13, @p0, @p0, @p1, 1, @p2, @p3)",
-                code, price, hidden ? 1 : 0, changed ?? DateTime.Now.AddMinutes(-1));
+            Sql("Insert into ISObject (intIDISObjectType, txtExternalID, txtName, decPrice, intAmountInStore, bitHidden, datChangedOn) values (@p0, @p1, @p1, @p2, 1, @p3, @p4)",
+                (int)ISObjectTypeEnum.PRODUCT, code, price, hidden ? 1 : 0, changed ?? DateTime.Now.AddMinutes(-1));
         }
 
         /// <summary>
